@@ -198,11 +198,11 @@ static class Instalacao
     }
 
     /// <summary>
-    /// Both sides get a trailing backslash, so "C:\FENNETIX2" does not count as inside "C:\FENNETIX", while
+    /// Both sides get a trailing separator, so "C:\FENNETIX2" does not count as inside "C:\FENNETIX", while
     /// a path equal to the folder does count.
     /// </summary>
     public static bool Dentro(string caminho, string pasta)
-        => (Path.GetFullPath(caminho).TrimEnd('\\') + "\\").StartsWith(Path.GetFullPath(pasta).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+        => (Path.GetFullPath(caminho).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar).StartsWith(Path.GetFullPath(pasta).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// Below 1 GiB the value is rounded to whole MB with a minimum of 1, so 0 bytes shows "1 MB".
@@ -471,7 +471,7 @@ static class Instalacao
         if (Directory.Exists(passagem)) Apagar(passagem);
         Directory.CreateDirectory(passagem);
         // The trailing separator makes the prefix test reject a sibling such as "_instalando2".
-        string raiz = Path.GetFullPath(passagem).TrimEnd('\\') + "\\";
+        string raiz = Path.GetFullPath(passagem).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         try
         {
             using ZipArchive z = ZipFile.OpenRead(zip);
