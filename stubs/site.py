@@ -42,5 +42,7 @@ class Site(http.server.BaseHTTPRequestHandler):
         self.wfile.write(corpo)
 
 
+servidor = http.server.ThreadingHTTPServer(("127.0.0.1", porta), Site)
+# Printed once the port is bound, so whoever waits for this line can connect at once.
 print(f"site: http://127.0.0.1:{porta} ({nome}, {len(conteudo)} bytes)", flush=True)
-http.server.ThreadingHTTPServer(("127.0.0.1", porta), Site).serve_forever()
+servidor.serve_forever()
