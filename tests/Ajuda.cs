@@ -29,18 +29,15 @@ static class Ajuda
     public static string Jogo()
     {
         string d = Temp();
-        File.WriteAllText(Path.Combine(d, "FENNETIX.exe"), "o jogo");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "FENNETIX.exe"), Path.Combine(d, "FENNETIX.exe"));
         Directory.CreateDirectory(Path.Combine(d, "FENNETIX_Data"));
         return d;
     }
 
     /// <summary>Starts stubs/site.py on a free port; its request log (with the status codes) goes to <paramref name="pedidos"/>.</summary>
-    public static Process Site(out string url, StringBuilder pedidos = null)
+    public static Process Site(out string url, StringBuilder pedidos = null, int porta = 0)
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int porta = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        if (porta == 0) porta = Porta();
         var p = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Raiz, "stubs", "site.py")}\" {porta} \"{Jogo()}\"")
         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
         p.ErrorDataReceived += (s, e) => { if (pedidos != null) lock (pedidos) pedidos.AppendLine(e.Data); };
@@ -48,6 +45,15 @@ static class Ajuda
         p.StandardOutput.ReadLine();
         url = "http://127.0.0.1:" + porta;
         return p;
+    }
+
+    public static int Porta()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int porta = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return porta;
     }
 
     /// <summary>Runs a built copy of the program under mono, as a user whose profile and TEMP are <paramref name="casa"/>.</summary>
@@ -74,6 +80,21 @@ static class Ajuda
         site.Kill();
         if (codigo != 0) throw new Exception("a instalação saiu com " + codigo);
         return pasta;
+    }
+
+    /// <summary>Kills the processes whose command line names <paramref name="exe"/> (mono runs the game); true when there was one.</summary>
+    public static bool Matar(string exe)
+    {
+        bool achou = false;
+        foreach (string d in Directory.GetDirectories("/proc"))
+            try
+            {
+                if (!File.ReadAllText(Path.Combine(d, "cmdline")).Contains(exe)) continue;
+                Process.GetProcessById(int.Parse(Path.GetFileName(d))).Kill();
+                achou = true;
+            }
+            catch (Exception) { }
+        return achou;
     }
 
     public static bool Esperar(Func<bool> pronto, int segundos = 20)

@@ -51,7 +51,8 @@ public class Testes
 }
 
 /// <summary>The rules the jobs rest on, through Instalacao's and Desinstalacao's own code. They run in the test
-/// host's profile, which the test command points at a temp folder; one class, so they never run at once.</summary>
+/// host's profile, which the test command points at a temp folder; one collection with Janelas, so they never run at once.</summary>
+[Collection("Perfil")]
 public class Regras
 {
     static readonly IProgress<Passo> s_Nada = new Progress<Passo>();
