@@ -11,8 +11,8 @@ using Fennetix.Instalador;
 using Xunit;
 
 /// <summary>
-/// The window's jobs, clicked through as a user would: a Janela on its own UI thread, in the test
-/// host's profile (a temp folder, as for Regras).
+/// The window's jobs, clicked through as a user would: each Janela on the one UI thread below, in
+/// the test host's profile (a temp folder, as for Regras).
 /// </summary>
 [Collection("Perfil")]
 public class Janelas
@@ -93,8 +93,10 @@ public class Janelas
     }
 
     /// <summary>A site that sends the manifest and never answers for the zip, so the download stays under way.</summary>
-    static string SiteParado(Manifesto m, List<TcpClient> esperando)
+    static string SiteParado(Manifesto m)
     {
+        // Held here so that the unanswered connections stay open.
+        var esperando = new List<TcpClient>();
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
         string json = $"{{\"versao\":\"{m.versao}\",\"zip\":\"{m.zip}\",\"tamanho\":{m.tamanho},\"sha256\":\"{m.sha256}\"}}";
@@ -103,7 +105,7 @@ public class Janelas
             while (true)
             {
                 TcpClient c = l.AcceptTcpClient();
-                lock (esperando) esperando.Add(c);
+                esperando.Add(c);
                 if (!new StreamReader(c.GetStream()).ReadLine().Contains("versao.json")) continue;
                 byte[] b = Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {json.Length}\r\nConnection: close\r\n\r\n{json}");
                 c.GetStream().Write(b, 0, b.Length);
@@ -120,8 +122,7 @@ public class Janelas
         string pasta = Path.Combine(Ajuda.Temp(), "FENNETIX"), parte = Path.Combine(Instalacao.Downloads, m.zip + ".parcial");
         Directory.CreateDirectory(Instalacao.Downloads);
         File.WriteAllBytes(parte, new byte[1000]);
-        var esperando = new List<TcpClient>();
-        Janela j = Abrir(out var t, "--site", SiteParado(m, esperando), "--pasta", pasta);
+        Janela j = Abrir(out var t, "--site", SiteParado(m), "--pasta", pasta);
         Assert.True(Ver(j, "precisa de"), Textos(j));
         Clicar(j, "Instalar");
         Assert.True(Ver(j, "Baixando o jogo"), Textos(j));
