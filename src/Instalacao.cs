@@ -318,6 +318,13 @@ static class Instalacao
         long ja = File.Exists(parte) ? new FileInfo(parte).Length : 0;
         // A partial file larger than the whole expected zip cannot be a prefix of it.
         if (ja > m.tamanho) { Apagar(parte); ja = 0; } // veio de outra versão
+        // A partial file that already holds every byte asks for nothing (the site would refuse a
+        // range past the end): it becomes the zip if its hash matches, else it starts over.
+        if (ja == m.tamanho)
+        {
+            if (await Task.Run(() => Hash(parte, buf, p, ct), ct) == m.sha256) { File.Move(parte, zip); Log.Escrever("baixado e conferido"); return; }
+            Apagar(parte); ja = 0;
+        }
 
         using SHA256 sha = SHA256.Create();
         // The bytes already on disk are fed into the hash first, so the final hash covers the

@@ -467,8 +467,8 @@ namespace Fennetix.Instalador
             if (!m_O.Auto && MessageBox.Show(this, "Parar a instalação? O que já baixou fica guardado: " +
                         "na próxima vez continua de onde parou.", "Instalar o FENNETIX",
                         MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2)
-                    != DialogResult.Yes)
-                return;
+                    != DialogResult.Yes || m_Cts == null)
+                return; // m_Cts is null when the install ended while the question was open
             // The button stays disabled and relabelled until Instalar's await sees the
             // cancellation and ends.
             m_Pri.Enabled = false;
