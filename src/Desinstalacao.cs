@@ -44,7 +44,7 @@ namespace Fennetix.Instalador
             // "D:\Games\Test\" becomes "D:\Games\Test", and a drive root "C:\" becomes "C:".
             if (!string.IsNullOrEmpty(o.Pasta)) return Path.GetFullPath(o.Pasta).TrimEnd('\\');
             string aqui = Path.GetDirectoryName(Application.ExecutablePath);
-            if (File.Exists(Path.Combine(aqui, "FENNETIX.exe"))) return aqui;
+            if (File.Exists(Path.Combine(aqui, Instalacao.Exe))) return aqui;
             return Instalacao.PastaInstalada() ?? Instalacao.PastaPadrao;
         }
 
@@ -90,11 +90,11 @@ namespace Fennetix.Instalador
             // The folder's last name must equal the game's folder name in any case, and it must
             // hold one of the two executables. A folder such as C:\Users\name\Documents is refused
             // even though it exists.
-            bool do_jogo = string.Equals(Path.GetFileName(pasta), "FENNETIX",
-                                         StringComparison.OrdinalIgnoreCase)
-                           && (File.Exists(Path.Combine(pasta, "FENNETIX.exe"))
-                               || File.Exists(Path.Combine(pasta, "Desinstalar.exe")));
-            if (!do_jogo) return "A pasta " + pasta + " não parece ser a do FENNETIX. Nada foi apagado.";
+            bool doJogo = string.Equals(Path.GetFileName(pasta), "FENNETIX",
+                                        StringComparison.OrdinalIgnoreCase)
+                          && (File.Exists(Path.Combine(pasta, Instalacao.Exe))
+                              || File.Exists(Path.Combine(pasta, Instalacao.Desinstalador)));
+            if (!doJogo) return "A pasta " + pasta + " não parece ser a do FENNETIX. Nada foi apagado.";
             return null;
         }
 
@@ -127,12 +127,12 @@ namespace Fennetix.Instalador
             // Os atalhos: o do menu Iniciar e o da área de trabalho.
             var pastas = new[] { Environment.SpecialFolder.Programs,
                                  Environment.SpecialFolder.DesktopDirectory };
-            foreach (var pasta_do in pastas)
+            foreach (var especial in pastas)
             {
                 // Programs is the current user's Start menu Programs folder and DesktopDirectory
                 // is the user's desktop. Only these per-user places are searched, matching a
                 // per-user install.
-                string atalho = Path.Combine(Environment.GetFolderPath(pasta_do), "FENNETIX.lnk");
+                string atalho = Path.Combine(Environment.GetFolderPath(especial), "FENNETIX.lnk");
                 if (!File.Exists(atalho)) continue;
                 string alvo = Atalho.Alvo(atalho); // só apaga o que é mesmo nosso
                 // A shortcut whose target cannot be read (null), or whose target lies outside this
@@ -146,9 +146,8 @@ namespace Fennetix.Instalador
             // Passing false to DeleteSubKeyTree ignores a missing key.
             if (instalada != null && string.Equals(instalada, pasta, StringComparison.OrdinalIgnoreCase))
             {
-                const string sub = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\FENNETIX";
-                Registry.CurrentUser.DeleteSubKeyTree(sub, false);
-                Log.Escrever("apagado: HKCU\\" + sub);
+                Registry.CurrentUser.DeleteSubKeyTree(Instalacao.Chave, false);
+                Log.Escrever("apagado: HKCU\\" + Instalacao.Chave);
             }
 
             p.Report(new Passo { Titulo = "Removendo o FENNETIX", Detalhe = "Os arquivos do jogo..." });
@@ -159,13 +158,13 @@ namespace Fennetix.Instalador
                 // When this executable lies inside the folder, only the folder's entries are
                 // deleted and the folder itself stays, since the running file cannot be removed.
                 // The window later calls ApagarDepois for both.
-                bool de_la = Instalacao.Dentro(eu, pasta);
+                bool deLa = Instalacao.Dentro(eu, pasta);
                 foreach (string e in Directory.GetFileSystemEntries(pasta))
                 {
-                    if (de_la && string.Equals(e, eu, StringComparison.OrdinalIgnoreCase)) continue;
+                    if (deLa && string.Equals(e, eu, StringComparison.OrdinalIgnoreCase)) continue;
                     Instalacao.Apagar(e);
                 }
-                if (!de_la) Instalacao.Apagar(pasta);
+                if (!deLa) Instalacao.Apagar(pasta);
                 Log.Escrever("apagada: " + pasta);
             }
             Instalacao.Apagar(Instalacao.Downloads); // o que sobrou da atualização
@@ -193,17 +192,17 @@ namespace Fennetix.Instalador
 
                 // Data is looked for under two roots, LocalLow and the temporary folder. LocalLow
                 // is null when the shell call fails, and that root is then skipped.
-                foreach (string relativo in new[] { LocalLow(), Path.GetTempPath() })
+                foreach (string lugar in new[] { LocalLow(), Path.GetTempPath() })
                 {
-                    if (relativo == null) continue;
-                    string raiz = Path.Combine(relativo, "LorvaFen", "FENNETIX");
+                    if (lugar == null) continue;
+                    string raiz = Path.Combine(lugar, "LorvaFen", "FENNETIX");
                     Instalacao.Apagar(raiz);            // a parte do jogo
                     // The shared parent folder is removed only if it is now empty. Any error here
                     // is swallowed so that a locked or vanished folder does not stop the removal.
-                    try { if (Directory.Exists(Path.Combine(relativo, "LorvaFen"))
+                    try { if (Directory.Exists(Path.Combine(lugar, "LorvaFen"))
                               && !Directory.EnumerateFileSystemEntries(
-                                      Path.Combine(relativo, "LorvaFen")).Any())
-                            Directory.Delete(Path.Combine(relativo, "LorvaFen")); }
+                                      Path.Combine(lugar, "LorvaFen")).Any())
+                            Directory.Delete(Path.Combine(lugar, "LorvaFen")); }
                     catch (Exception) { }
                     Log.Escrever("apagado: " + raiz);
                 }
