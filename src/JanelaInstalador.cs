@@ -197,8 +197,7 @@ namespace Fennetix.Instalador
 
         static Panel Pagina()
         {
-            var p = new Panel { Dock = DockStyle.Fill, Visible = false, BackColor = Cor.Painel };
-            return p;
+            return new Panel { Dock = DockStyle.Fill, Visible = false, BackColor = Cor.Painel };
         }
 
         static Label Rotulo(float tamanho, Color cor, bool forte = false, string texto = "")
@@ -236,8 +235,8 @@ namespace Fennetix.Instalador
                 // Each pass cuts from the original text, not from the last attempt: it removes n
                 // characters starting n/2 before the middle and puts an ellipsis there. For a
                 // 40-character text, n = 4 removes characters 18 to 21.
-                int inicio = meio - n / 2, tira = n;
-                t = texto.Substring(0, inicio) + "…" + texto.Substring(inicio + tira);
+                int inicio = meio - n / 2;
+                t = texto.Substring(0, inicio) + "…" + texto.Substring(inicio + n);
                 n++;
             }
             return t;
@@ -257,9 +256,9 @@ namespace Fennetix.Instalador
         protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);
-            int true_ = 1; // barra escura, no tom do site
-            if (DwmSetWindowAttribute(Handle, 20, ref true_, 4) != 0) // DWMWA_USE_IMMERSIVE_DARK_MODE
-                DwmSetWindowAttribute(Handle, 19, ref true_, 4);       // da versão antiga
+            int escura = 1; // barra escura, no tom do site
+            if (DwmSetWindowAttribute(Handle, 20, ref escura, 4) != 0) // DWMWA_USE_IMMERSIVE_DARK_MODE
+                DwmSetWindowAttribute(Handle, 19, ref escura, 4);       // da versão antiga
         }
 
         protected override void OnShown(EventArgs e)
@@ -554,7 +553,7 @@ namespace Fennetix.Instalador
             m_ErroTexto.Text = texto;
             // With no retry action the only button is Fechar, in the secondary style. Otherwise
             // the retry is primary and Fechar is secondary.
-            Botoes(botao ?? "Fechar", botao != null ? acao : (Action)Close,
+            Botoes(botao ?? "Fechar", botao != null ? acao : Close,
                    botao != null ? "Fechar" : null, Close, vermelho: botao != null);
             if (m_O.Auto || m_FecharNoFim) Terminar(1);
         }
