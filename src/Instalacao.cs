@@ -382,7 +382,7 @@ static class Instalacao
             var relogio = Stopwatch.StartNew(); long ultimo = -1000;
             using CancellationTokenRegistration cancela = parado.Token.Register(r.Dispose); // a internet cai: o ReadAsync não volta sozinho
             using Stream corpo = await r.Content.ReadAsStreamAsync();
-            using FileStream f1 = new(parte, FileMode.Append, FileAccess.Write, FileShare.None, 1 << 16);
+            using FileStream saida = new(parte, FileMode.Append, FileAccess.Write, FileShare.None, 1 << 16);
             while (true)
             {
                 parado.CancelAfter(TimeSpan.FromSeconds(Parado));
@@ -396,7 +396,7 @@ static class Instalacao
                 catch (IOException e)
                 { Log.Escrever($"!! baixando: {e.GetBaseException().Message}"); throw new Falha("O download parou (a internet caiu?).", rede: true); }
                 if (n <= 0) break;
-                f1.Write(buf, 0, n);
+                saida.Write(buf, 0, n);
                 sha.TransformBlock(buf, 0, n, null, 0);
                 feitos += n;
                 long t = relogio.ElapsedMilliseconds;
